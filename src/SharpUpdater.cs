@@ -21,7 +21,7 @@ namespace sharpupdater
 
 		public static string DefaultLatestVersionMessage = "Congratulations, you are running the latest version.";
 		public static string DefaultUpdateMessage = "You are running an outdated version. Please update to latest version.";
-		public static string DefaultUpdateQuestion = "You are running an outdated version. Would you like to udpate?";
+		public static string DefaultUpdateQuestion = "You are running an outdated version. Would you like to update?";
 
 		#endregion
 
