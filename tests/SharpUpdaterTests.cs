@@ -8,7 +8,6 @@ using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
-using sharpupdater;
 using Xunit;
 
 namespace sharpupdater.Tests
