@@ -72,18 +72,17 @@ namespace sharpupdater
 				WebRequest req = HttpWebRequest.Create(Url);
 				req.Proxy = WebRequest.DefaultWebProxy;
 				req.Proxy.Credentials = CredentialCache.DefaultCredentials;
-				HttpWebResponse res = (HttpWebResponse)req.GetResponse();
-
-				if (res.StatusCode == HttpStatusCode.OK)
+				using (HttpWebResponse res = (HttpWebResponse)req.GetResponse())
 				{
-					Stream istream = res.GetResponseStream();
-					TextReader reader = new StreamReader(istream);
-
-					response = reader.ReadToEnd();
-					reader.Close();
+					if (res.StatusCode == HttpStatusCode.OK)
+					{
+						Stream istream = res.GetResponseStream();
+						using (TextReader reader = new StreamReader(istream))
+						{
+							response = reader.ReadToEnd();
+						}
+					}
 				}
-
-				res.Close();
 			}
 			catch
 			{
@@ -118,8 +117,11 @@ namespace sharpupdater
 				{
 					foreach (XmlNode node in parent.ChildNodes)
 					{
-						// Each child of the root needs both "name" and "version" attributes, or
-						// the indexer returns null and reading Value throws.
+						// Comments have no attributes and are skipped. Each element under the root
+						// needs both "name" and "version" attributes, or reading Value throws.
+						if (node.NodeType != XmlNodeType.Element)
+							continue;
+
 						var productInfo = new Product(node.Attributes["name"].Value, node.Attributes["version"].Value);
 						products.Add(productInfo);
 
@@ -240,6 +242,13 @@ namespace sharpupdater
 									// The URL is wrapped in quotes with embedded quotes
 									// percent-encoded, so it reaches the browser as one argument.
 									process.StartInfo.Arguments = "\"" + product.Update.Url.Replace("\"", "%22") + "\"";
+									// With no browser registered, the shell is handed the address and
+									// opens it in the default browser.
+									if (process.StartInfo.FileName == string.Empty)
+									{
+										process.StartInfo.FileName = product.Update.Url.Replace("\"", "%22");
+										process.StartInfo.Arguments = string.Empty;
+									}
 									process.Start();
 									break;
 								// Setup and Package are accepted here but take no action after the
@@ -261,14 +270,16 @@ namespace sharpupdater
 		private string GetDefaultBrowserPath()
 		{
 			string urlAssociation = @"htmlfile\shell\open\command";
-			// The command under htmlfile is read as the browser; a missing key or value makes the
-			// next lines throw.
-			RegistryKey browserKey = Registry.ClassesRoot.OpenSubKey(urlAssociation, false);
-			string browserPathString = (string)browserKey.GetValue(null, null);
-			
-			// Expects a quoted executable path, for example "C:\b\x.exe" -1 gives C:\b\x.exe as
-			// element 1.
-			return browserPathString.Split('\"')[1];
+			// The command under htmlfile is read as the browser; a missing key or value gives an
+			// empty path.
+			using (RegistryKey browserKey = Registry.ClassesRoot.OpenSubKey(urlAssociation, false))
+			{
+				string browserPathString = (string)browserKey?.GetValue(null, null) ?? string.Empty;
+
+				// A quoted path ends at its closing quote, so "C:\b\x.exe" -1 gives C:\b\x.exe; an
+				// unquoted one ends at the first space.
+				return browserPathString.StartsWith("\"") ? browserPathString.Split('\"')[1] : browserPathString.Split(' ')[0];
+			}
 		}
 	}
 }

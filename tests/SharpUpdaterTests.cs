@@ -34,6 +34,7 @@ namespace sharpupdater.Tests
 		private readonly HttpListener server = new HttpListener();
 		private readonly string baseUrl;
 		private readonly string browserLog = Path.GetTempFileName();
+		private readonly string browser = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/browser"));
 
 		public SharpUpdaterTests()
 		{
@@ -42,7 +43,6 @@ namespace sharpupdater.Tests
 			server.Start();
 			new Thread(Serve) { IsBackground = true }.Start();
 
-			string browser = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/browser"));
 			using (RegistryKey key = Registry.ClassesRoot.CreateSubKey(@"htmlfile\shell\open\command"))
 				key.SetValue(null, "\"" + browser + "\" -1");
 			File.Delete(browserLog);
@@ -90,6 +90,12 @@ namespace sharpupdater.Tests
 			List<string> dialogs = Answer("Yes", () => new SharpUpdater(baseUrl + "versions.xml").UpdateProduct("Editor", "2.0"));
 
 			Assert.Equal(new[] { "Yes No" }, dialogs);
+			Assert.Equal("http://127.0.0.1:8000/download?app=%22editor%22", BrowserAddresses(10000).Single());
+
+			// An unquoted command in the registry is read up to its first space.
+			Registry.SetValue(@"HKEY_CLASSES_ROOT\htmlfile\shell\open\command", "", browser + " -1");
+			File.Delete(browserLog);
+			Answer("Yes", () => new SharpUpdater(baseUrl + "versions.xml").UpdateProduct("Editor", "2.0"));
 			Assert.Equal("http://127.0.0.1:8000/download?app=%22editor%22", BrowserAddresses(10000).Single());
 		}
 
