@@ -26,7 +26,7 @@ namespace sharpupdater
 		#endregion
 
 		private string url = null;
-		private Update info = null;
+		private Update updateInfo = null;
 
 
 
@@ -40,8 +40,8 @@ namespace sharpupdater
 
 		public Update UpdateInfo
 		{
-			set { info = value; }
-			get { return info; }
+			set { updateInfo = value; }
+			get { return updateInfo; }
 		}
 
 		#endregion
