@@ -76,8 +76,7 @@ namespace sharpupdater
 				{
 					if (res.StatusCode == HttpStatusCode.OK)
 					{
-						Stream istream = res.GetResponseStream();
-						using (TextReader reader = new StreamReader(istream))
+						using (TextReader reader = new StreamReader(res.GetResponseStream()))
 						{
 							response = reader.ReadToEnd();
 						}
@@ -143,8 +142,7 @@ namespace sharpupdater
 											break;
 									}
 
-									var update = new Update(updateType, child.InnerText);
-									productInfo.Update = update;
+									productInfo.Update = new Update(updateType, child.InnerText);
 									break;
 								case "info":
 									// As with updates, an unknown type becomes Url and the last
@@ -160,8 +158,7 @@ namespace sharpupdater
 											break;
 									}
 
-									var info = new Info(infoType, child.InnerText);
-									productInfo.Info = info;
+									productInfo.Info = new Info(infoType, child.InnerText);
 									break;
 							}
 						}
